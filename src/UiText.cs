@@ -63,4 +63,23 @@ internal static class UiText
 
     public const string LogManifestPrewarmDone =
         "Manifest: prewarm completato.";
+
+    public const string AppTitle = "LUMEN Destiny 2 Rich Presence";
+    public const string AppVersion = "Versione";
+    public const string Empty = "-";
+
+    public const string LabelBungie = "ACCOUNT BUNGIE";
+    public const string LabelClan = "CLAN";
+    public const string LabelDiscord = "DISCORD";
+    public const string LabelDestiny = "DESTINY 2";
+    public const string LabelActivity = "ATTIVITÀ";
+
+    public const string ButtonLink = "COLLEGA ACCOUNT BUNGIE";
+    public const string ButtonUnlink = "SCOLLEGA ACCOUNT";
+    public const string ButtonOk = "OK";
+    public const string AutoStart = "Avvia con Windows";
+
+    public const string DialogSignInTitle = "Account Bungie";
+    public const string DialogUpdatedTitle = "Aggiornamento";
+    public const string DialogUpdated = "L'app è stata aggiornata e riavviata.";
 }

@@ -1,5 +1,7 @@
 using Lorritec.RichPresence.App.Models;
-using Lorritec.RichPresence.App.Native;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Lorritec.RichPresence.App.Services;
 
@@ -70,11 +72,11 @@ internal sealed class DestinyProfileService
         var presence = new DestinyPresenceData(
             Details: "Destiny 2",
             State: string.Empty,
-            LargeImageText: "Destiny 2",
+            ActivityLabel: "Destiny 2",
             LargeImageKey: "logo",
             SmallImageKey: DestinyDiscordAssetMapper.GetClassAssetKey(className),
             SmallImageText: $"{className} · Potere {backendProfile.Character.Light}",
-            Status: "Destiny 2");
+            Category: "Destiny 2");
 
         var summary = new DestinyProfileSummary(
             DisplayName: string.IsNullOrWhiteSpace(backendProfile.Membership.DisplayName) ? "Account Destiny" : backendProfile.Membership.DisplayName,
@@ -83,11 +85,11 @@ internal sealed class DestinyProfileService
             CharacterId: backendProfile.Character.CharacterId ?? "",
             ClassName: className,
             Light: backendProfile.Character.Light,
-            DateLastPlayedUtc: dateLastPlayed,
+            LastPlayedUtc: dateLastPlayed,
             CurrentActivityHash: activity.CurrentActivityHash,
             CurrentActivityModeType: activity.CurrentActivityModeType,
             CurrentActivityModeHash: activity.CurrentActivityModeHash,
-            CurrentActivityStartedAtUtc: currentActivityStartedAt,
+            CurrentActivityStartedUtc: currentActivityStartedAt,
             CurrentActivityName: "",
             CurrentActivityModeName: "",
             CurrentActivityTypeName: "",
@@ -122,11 +124,11 @@ internal sealed class DestinyProfileService
             var menuPresence = new DestinyPresenceData(
                 Details: "Menu Destiny 2",
                 State: "Selezione personaggio o caricamento",
-                LargeImageText: "Menu Destiny 2",
+                ActivityLabel: "Menu Destiny 2",
                 LargeImageKey: "logo",
                 SmallImageKey: DestinyDiscordAssetMapper.GetClassAssetKey(summary.ClassName),
                 SmallImageText: $"{summary.ClassName} · Potere {summary.Light}",
-                Status: "Menu");
+                Category: "Menu");
 
             summary = summary with { Presence = menuPresence };
         }
@@ -232,7 +234,7 @@ internal sealed class DestinyProfileService
         var activityCategory = DestinyActivityClassifier.GetCategory(resolvedModeType, technicalModeName, technicalActivityName, technicalActivityTypeName);
 
         return new DestinyPresenceContext(
-            TechnicalActivityHash: summary.CurrentActivityHash,
+            ActivityHash: summary.CurrentActivityHash,
             TechnicalActivityName: technicalActivityName,
             DisplayActivityName: displayActivityName,
             TechnicalActivityDescription: technicalActivityDescription,
@@ -251,7 +253,7 @@ internal sealed class DestinyProfileService
             TechnicalDestinationName: technicalDestinationName,
             DisplayDestinationName: displayDestinationName,
             IsPvp: technical?.IsPvp ?? display?.IsPvp ?? false,
-            ActivityCategory: activityCategory);
+            PresenceCategory: activityCategory);
     }
 
     /// <summary>
@@ -315,4 +317,56 @@ internal sealed class DestinyProfileService
             _ => "Classe sconosciuta"
         };
     }
+}
+
+internal sealed record DestinyProfileSummary(
+    string DisplayName,
+    int MembershipType,
+    string MembershipId,
+    string? CharacterId,
+    string ClassName,
+    int Light,
+    DateTimeOffset? LastPlayedUtc,
+    long CurrentActivityHash,
+    int CurrentActivityModeType,
+    long CurrentActivityModeHash,
+    DateTimeOffset? CurrentActivityStartedUtc,
+    string? CurrentActivityName,
+    string? CurrentActivityModeName,
+    string? CurrentActivityTypeName,
+    string? CurrentPlaceName,
+    string? CurrentDestinationName,
+    DestinyPresenceData Presence,
+    string? TrackingRequestId);
+
+internal sealed record ClanMembershipResult(bool Success, bool IsMember, string Message, string? ClanName, string? UserDisplayName)
+{
+    public static ClanMembershipResult Ok(bool isMember, string message, string? clanName, string? userDisplayName)
+        => new(true, isMember, message, clanName, userDisplayName);
+
+    /// <summary>
+    /// IsMember is always false on failure, so it cannot tell "not a member" from "check failed".
+    /// Read Success first.
+    /// </summary>
+    public static ClanMembershipResult Fail(string message, string? userDisplayName = null)
+        => new(false, false, message, null, userDisplayName);
+}
+
+/// <summary>
+/// Only Ok sets Summary. Sync and Fail leave it null.
+/// </summary>
+internal sealed record DestinyProfileResult(bool Success, string Message, DestinyProfileSummary? Summary, bool SyncPending = false)
+{
+    public static DestinyProfileResult Ok(DestinyProfileSummary summary)
+        => new(true, "Profilo Destiny letto correttamente.", summary);
+
+    /// <summary>
+    /// Not a success, but SyncPending is set so callers can tell a pending sync from a hard
+    /// failure. Summary is always null here.
+    /// </summary>
+    public static DestinyProfileResult Sync(string message)
+        => new(false, message, null, true);
+
+    public static DestinyProfileResult Fail(string message)
+        => new(false, message, null, false);
 }

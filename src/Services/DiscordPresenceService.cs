@@ -207,7 +207,7 @@ internal sealed class DiscordPresenceService : IDisposable
             {
                 LargeImageKey = "logo",
                 LargeImageText = "ĿυΜΞΝ Destiny 2 Rich Presence",
-                SmallImageKey = GetClassImageKey(summary.ClassName),
+                SmallImageKey = DestinyDiscordAssetMapper.GetClassAssetKey(summary.ClassName),
                 SmallImageText = $"{summary.ClassName} · Potere {summary.Light}"
             },
             Buttons = BuildButtons(summary)
@@ -392,32 +392,6 @@ internal sealed class DiscordPresenceService : IDisposable
         }
 
         return false;
-    }
-
-    /// <summary>
-    /// Matches both Italian and English class names. Anything else gets the generic logo key.
-    /// </summary>
-    private static string GetClassImageKey(string className)
-    {
-        if (className.Contains("Titano", StringComparison.OrdinalIgnoreCase) ||
-            className.Contains("Titan", StringComparison.OrdinalIgnoreCase))
-        {
-            return "titan";
-        }
-
-        if (className.Contains("Cacciatore", StringComparison.OrdinalIgnoreCase) ||
-            className.Contains("Hunter", StringComparison.OrdinalIgnoreCase))
-        {
-            return "hunter";
-        }
-
-        if (className.Contains("Stregone", StringComparison.OrdinalIgnoreCase) ||
-            className.Contains("Warlock", StringComparison.OrdinalIgnoreCase))
-        {
-            return "warlock";
-        }
-
-        return "destinylogo";
     }
 
     private static Button[]? BuildButtons()

@@ -1,3 +1,4 @@
+using Lorritec.RichPresence.App.Models;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
