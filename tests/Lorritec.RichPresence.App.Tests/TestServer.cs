@@ -16,6 +16,7 @@ namespace Lorritec.RichPresence.App.Tests;
 internal sealed class TestServer : IDisposable
 {
     private readonly HttpListener _listener = new();
+    private readonly Dictionary<string, (int Status, string Body)> _answers = new();
 
     public TestServer()
     {
@@ -24,13 +25,11 @@ internal sealed class TestServer : IDisposable
         _ = Task.Run(ServeAsync);
     }
 
-    public Dictionary<string, (int Status, string Body)> Answers { get; } = new();
-
     public List<(string Url, string? Authorization, string Body)> Requests { get; } = new();
 
     public void Answer(string path, int status, object body)
     {
-        Answers[path] = (status, JsonSerializer.Serialize(body));
+        _answers[path] = (status, JsonSerializer.Serialize(body));
     }
 
     /// <summary>
@@ -117,7 +116,7 @@ internal sealed class TestServer : IDisposable
                 Requests.Add((context.Request.Url!.PathAndQuery, context.Request.Headers["Authorization"], reader.ReadToEnd()));
             }
 
-            var (status, body) = Answers.TryGetValue(context.Request.Url.AbsolutePath, out var answer) ? answer : (404, "{}");
+            var (status, body) = _answers.TryGetValue(context.Request.Url.AbsolutePath, out var answer) ? answer : (404, "{}");
             var bytes = Encoding.UTF8.GetBytes(body);
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
