@@ -14,6 +14,7 @@ internal sealed class DiscordPresenceService : IDisposable
     private const string ClanServerLabel = "ĿυΜΞΝ";
     private const string ClanServerUrl = "https://discord.gg/lumen-clan";
 
+    private readonly object _sync = new();
     private DiscordRpcClient? _client;
     private DiscordRPC.RichPresence? _lastPresence;
     private string? _desiredPresenceKey;
@@ -72,25 +73,35 @@ internal sealed class DiscordPresenceService : IDisposable
                 }
             };
 
-            // These handlers run on whatever thread DiscordRPC uses for events. READY forces a
-            // re-send because Discord drops presence across reconnects.
+            // These handlers run on whatever thread DiscordRPC uses for events, so they take _sync,
+            // as Tick, SetPresence, ClearPresence and Dispose do. READY forces a re-send because
+            // Discord drops presence across reconnects.
             _client.OnReady += (_, _) =>
             {
-                _isConnected = true;
-                AppDiagnosticsService.WriteVerbose("DISCORD RPC | READY");
-                RepublishLastPresence(force: true);
+                lock (_sync)
+                {
+                    _isConnected = true;
+                    AppDiagnosticsService.WriteVerbose("DISCORD RPC | READY");
+                    RepublishLastPresence(force: true);
+                }
             };
 
             _client.OnClose += (_, args) =>
             {
-                AppDiagnosticsService.Write($"DISCORD RPC | CLOSE | {args.Code} | {args.Reason}");
-                MarkDisconnected(true, "RPC CLOSE");
+                lock (_sync)
+                {
+                    AppDiagnosticsService.Write($"DISCORD RPC | CLOSE | {args.Code} | {args.Reason}");
+                    MarkDisconnected(true, "RPC CLOSE");
+                }
             };
 
             _client.OnError += (_, args) =>
             {
-                AppDiagnosticsService.Write($"DISCORD RPC | ERROR | {args.Code} | {args.Message}");
-                MarkDisconnected(true, "RPC ERROR");
+                lock (_sync)
+                {
+                    AppDiagnosticsService.Write($"DISCORD RPC | ERROR | {args.Code} | {args.Message}");
+                    MarkDisconnected(true, "RPC ERROR");
+                }
             };
 
             var initialized = _client.Initialize();
@@ -138,15 +149,18 @@ internal sealed class DiscordPresenceService : IDisposable
     /// </summary>
     public bool Tick()
     {
-        Pump();
-
-        if (!EnsureConnected())
+        lock (_sync)
         {
-            return false;
-        }
+            Pump();
 
-        RepublishLastPresence(force: false);
-        return _isConnected;
+            if (!EnsureConnected())
+            {
+                return false;
+            }
+
+            RepublishLastPresence(force: false);
+            return _isConnected;
+        }
     }
 
     public void SetDestinyRunningPresence()
@@ -222,26 +236,29 @@ internal sealed class DiscordPresenceService : IDisposable
     /// </summary>
     public void ClearPresence()
     {
-        _lastPresence = null;
-        _desiredPresenceKey = null;
-        _lastSentPresenceKey = null;
-        _syncTimestamps = null;
-        _profileTimestamps = null;
-        _profileTimestampKey = null;
-        _lastPresenceSetUtc = DateTimeOffset.MinValue;
-        _lastRepublishUtc = DateTimeOffset.MinValue;
+        lock (_sync)
+        {
+            _lastPresence = null;
+            _desiredPresenceKey = null;
+            _lastSentPresenceKey = null;
+            _syncTimestamps = null;
+            _profileTimestamps = null;
+            _profileTimestampKey = null;
+            _lastPresenceSetUtc = DateTimeOffset.MinValue;
+            _lastRepublishUtc = DateTimeOffset.MinValue;
 
-        try
-        {
-            if (_client is not null && _isConnected)
+            try
             {
-                _client.ClearPresence();
+                if (_client is not null && _isConnected)
+                {
+                    _client.ClearPresence();
+                }
             }
-        }
-        catch (Exception ex)
-        {
-            AppDiagnosticsService.Write("DISCORD RPC | CLEAR FAILED | " + ex.Message);
-            MarkDisconnected(true, "CLEAR EXCEPTION");
+            catch (Exception ex)
+            {
+                AppDiagnosticsService.Write("DISCORD RPC | CLEAR FAILED | " + ex.Message);
+                MarkDisconnected(true, "CLEAR EXCEPTION");
+            }
         }
     }
 
@@ -251,30 +268,33 @@ internal sealed class DiscordPresenceService : IDisposable
     /// </summary>
     private void SetPresence(DiscordRPC.RichPresence presence, string presenceKey, bool force = false)
     {
-        _lastPresence = presence;
-        _desiredPresenceKey = presenceKey;
+        lock (_sync)
+        {
+            _lastPresence = presence;
+            _desiredPresenceKey = presenceKey;
 
-        if (!EnsureConnected())
-        {
-            return;
-        }
+            if (!EnsureConnected())
+            {
+                return;
+            }
 
-        if (!force &&
-            string.Equals(_lastSentPresenceKey, presenceKey, StringComparison.Ordinal))
-        {
-            return;
-        }
+            if (!force &&
+                string.Equals(_lastSentPresenceKey, presenceKey, StringComparison.Ordinal))
+            {
+                return;
+            }
 
-        try
-        {
-            _client!.SetPresence(presence);
-            _lastSentPresenceKey = presenceKey;
-            MarkPresenceSent(DateTimeOffset.UtcNow);
-        }
-        catch (Exception ex)
-        {
-            AppDiagnosticsService.Write("DISCORD RPC | SET PRESENCE FAILED | " + ex.Message);
-            MarkDisconnected(true, "SET PRESENCE EXCEPTION");
+            try
+            {
+                _client!.SetPresence(presence);
+                _lastSentPresenceKey = presenceKey;
+                MarkPresenceSent(DateTimeOffset.UtcNow);
+            }
+            catch (Exception ex)
+            {
+                AppDiagnosticsService.Write("DISCORD RPC | SET PRESENCE FAILED | " + ex.Message);
+                MarkDisconnected(true, "SET PRESENCE EXCEPTION");
+            }
         }
     }
 
@@ -456,8 +476,11 @@ internal sealed class DiscordPresenceService : IDisposable
 
     public void Dispose()
     {
-        ClearPresence();
-        DisposeClientOnly();
+        lock (_sync)
+        {
+            ClearPresence();
+            DisposeClientOnly();
+        }
     }
 
     private void MarkPresenceSent(DateTimeOffset sentAt)
