@@ -1,7 +1,4 @@
 using Lorritec.RichPresence.App.Models;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Lorritec.RichPresence.App.Services;
 
