@@ -81,16 +81,13 @@ internal sealed class DestinyPresenceFormatterService
         int light,
         string category)
     {
-        string small =
-            $"{className} · Potere {light}";
-
         return new DestinyPresenceData(
             Clean(details),
             Clean(state),
             Clean(activityLabel),
             "logo",
             DestinyDiscordAssetMapper.GetClassAssetKey(className),
-            small,
+            $"{className} · Potere {light}",
             string.IsNullOrWhiteSpace(category)
                 ? "Attività"
                 : category);

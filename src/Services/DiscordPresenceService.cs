@@ -104,9 +104,7 @@ internal sealed class DiscordPresenceService : IDisposable
                 }
             };
 
-            var initialized = _client.Initialize();
-
-            if (!initialized)
+            if (!_client.Initialize())
             {
                 MarkDisconnected(true, "INITIALIZE FALSE");
                 return false;
