@@ -194,7 +194,7 @@ internal sealed class DiscordPresenceService : IDisposable
             $"profile:{summary.CharacterId}:{summary.CurrentActivityHash}:{details}:{state}:{summary.ClassName}:{summary.Light}:{summary.MembershipType}:{summary.MembershipId}";
 
         // Il timer deve restare stabile tra refresh dello stesso personaggio/attività.
-        // Reset solo quando cambia nomina attività o personaggio.
+        // Reset solo quando cambia nome attività o personaggio.
         if (!string.Equals(_profileTimestampKey, timestampKey, StringComparison.Ordinal))
         {
             _profileTimestampKey = timestampKey;
