@@ -6,6 +6,15 @@ namespace Lorritec.RichPresence.App.Tests;
 public sealed class MainFormTests
 {
     [Fact]
+    public void StartupFlagsMatchWholeArgumentsInAnyCaseAndPosition()
+    {
+        Assert.Equal(new AppStartupOptions(true, false), AppStartupOptions.FromArgs(new[] { "extra", "--MINIMIZED" }));
+        Assert.Equal(new AppStartupOptions(true, true), AppStartupOptions.FromArgs(new[] { "--Updated", "x", "--minimized" }));
+        Assert.Equal(new AppStartupOptions(false, false), AppStartupOptions.FromArgs(new[] { "--minimized=1", "-updated" }));
+        Assert.Equal(new AppStartupOptions(false, false), AppStartupOptions.FromArgs(Array.Empty<string>()));
+    }
+
+    [Fact]
     public async Task RefreshWithoutAStoredTokenAsksToLinkTheAccount()
     {
         new SecureTokenStoreService().Clear();

@@ -11,15 +11,6 @@ public sealed class PresenceFormattingTests
         new(hash, activity, activity, null, null, 0, modeType, 0, null, null, null, null, 0, place, place, 0, null, null, false, "");
 
     [Fact]
-    public void StartupFlagsMatchWholeArgumentsInAnyCaseAndPosition()
-    {
-        Assert.Equal(new AppStartupOptions(true, false), AppStartupOptions.FromArgs(new[] { "extra", "--MINIMIZED" }));
-        Assert.Equal(new AppStartupOptions(true, true), AppStartupOptions.FromArgs(new[] { "--Updated", "x", "--minimized" }));
-        Assert.Equal(new AppStartupOptions(false, false), AppStartupOptions.FromArgs(new[] { "--minimized=1", "-updated" }));
-        Assert.Equal(new AppStartupOptions(false, false), AppStartupOptions.FromArgs(Array.Empty<string>()));
-    }
-
-    [Fact]
     public void OrbitHashGivesTheOrbitPresence()
     {
         var presence = _formatter.Format(Context(hash: 82913930, modeType: 10, activity: "Orbita", place: "Cresta di Brace"), "Titano", 2010);
